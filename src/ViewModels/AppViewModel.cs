@@ -991,8 +991,8 @@ namespace HTControl.ViewModels
         /// <summary>
         /// For each step, this picks the last sample taken at or before that step's end time in
         /// stepTimeQueue. The result is one point per step, which keeps the sample's own time.
-        /// stepTimeQueue is indexed by step index, so it must cover every index from min to max. If
-        /// any pressure has no full result, the method returns and later channels get no averages.
+        /// stepTimeQueue is indexed by step index, so it must cover every index from min to max. A
+        /// pressure that has no full result is skipped.
         /// </summary>
         private void ProcessAverageResult(List<IMeasureResult> full_collection, List<IMeasureResult> av_collection)
         {
@@ -1004,7 +1004,7 @@ namespace HTControl.ViewModels
             {
                 DataResult currDR = new DataResult(pres.Index);
                 var currDataResult = full_collection.FirstOrDefault(t => t.Index == pres.Index);
-                if (currDataResult == null) return;
+                if (currDataResult == null) continue;
                 for (int i = minInd; i < maxInd; i++)
                 {
                     var dp = currDataResult.Result.LastOrDefault(t => t.Time <= stepTimeQueue[i]);
@@ -1030,7 +1030,7 @@ namespace HTControl.ViewModels
             {
                 DataResult currDR = new DataResult(item.Index);
                 var currDataResult = full_collection.FirstOrDefault(t => t.Index == item.Index);
-                if (currDataResult == null) return;
+                if (currDataResult == null) continue;
                 for (int i = minInd; i < maxInd; i++)
                 {
                     var dp = currDataResult.Result.LastOrDefault(t => t.Time <= stepTimeQueue[i]);
@@ -1054,7 +1054,7 @@ namespace HTControl.ViewModels
             {
                 PWMResult currDR = new PWMResult(sol.Index);
                 var currDataResult = full_collection.FirstOrDefault(t => t.Index == sol.Index);
-                if (currDataResult == null) return;
+                if (currDataResult == null) continue;
                 for (int i = minInd; i < maxInd; i++)
                 {
                     var dp = currDataResult.Result.LastOrDefault(t => t.Time <= stepTimeQueue[i]);
@@ -1756,10 +1756,7 @@ namespace HTControl.ViewModels
         {
             get
             {
-                return new RelayCommand(arg =>
-                {
-
-                });
+                return new RelayCommand(arg => StartTest());
             }
         }
 
@@ -1767,10 +1764,7 @@ namespace HTControl.ViewModels
         {
             get
             {
-                return new RelayCommand(arg =>
-                {
-
-                });
+                return new RelayCommand(arg => StopTest());
             }
         }
 
@@ -1856,10 +1850,8 @@ namespace HTControl.ViewModels
                 {
                     _wmsWindow.Close();
                     _wmsViewModel = null;
-                    // The null check is on arg, so an argument that is not a WorkModeObject throws
-                    // here.
                     WorkModeObject item = arg as WorkModeObject;
-                    if (arg != null)
+                    if (item != null)
                     {
                         WorkMode = item.WorkMode;
                         OnPropertyChanged("WorkModeName");

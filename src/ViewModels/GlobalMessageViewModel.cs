@@ -33,6 +33,8 @@ namespace HTControl.ViewModels
 
         public void Show(String message)
         {
+            MessageText = message;
+            IsVisible = true;
         }
 
         /// <summary>

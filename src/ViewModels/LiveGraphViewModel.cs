@@ -627,7 +627,7 @@ namespace HTControl.ViewModels
                             break;
                         }
                 }
-                Lineser.Smooth = false;
+                Lineser.InterpolationAlgorithm = null;
                 // Drops line segments shorter than 10 pixels when drawing, which keeps dense
                 // curves cheap to render.
                 Lineser.MinimumSegmentLength = 10;

@@ -132,7 +132,7 @@ namespace HTControl.ViewModels
             }
             foreach (var info in currentContainer.GetFiles("*.prfl"))
             {
-                var profile = Configuration.OpenProfile(info.FullName);
+                var profile = Common.Entities.Configuration.OpenProfile(info.FullName);
                 // Profiles that cannot be opened are left out of the list.
                 if (profile == null) continue;
 

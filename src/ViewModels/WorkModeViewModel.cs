@@ -53,11 +53,11 @@ namespace HTControl.ViewModels
 
             // Each entry holds a back-reference so its own ModeSelectionCommand can reach the
             // parent's command.
-            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Wait4Cmd, _parent = this });
-            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Time, _parent = this });
-            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.ExtSignal, _parent = this });
-            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Load, _parent = this });
-            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Idle, _parent = this });
+            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Manual, _parent = this });
+            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Auto, _parent = this });
+            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.Auto2, _parent = this });
+            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.DataCollect, _parent = this });
+            _listOfModes.Add(new WorkModeObject { WorkMode = WorkMode.SolenoidTest, _parent = this });
         }
 
         public ICommand CancelModeSelection

@@ -300,7 +300,7 @@ namespace HTControl.ViewModels
             }
             if (e.PropertyName.Equals("WorkMode"))
             {
-                IsManualMode = (_parent.WorkMode == WorkMode.MANUAL);
+                IsManualMode = (_parent.WorkMode == WorkMode.Manual);
                 OnPropertyChanged("IsManualMode");
                 OnPropertyChanged("CurrentWorkMode");
                 OnPropertyChanged("WorkModeName");
