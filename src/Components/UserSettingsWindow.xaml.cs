@@ -19,6 +19,9 @@ namespace HTControl.Components
             :this()
         {
             DataContext = dataContext;
+            // OK and Cancel set CloseSignal; the window closes when it turns true.
+            if (dataContext is UserSettingsViewModel vm)
+                vm.PropertyChanged += (s, e) => { if (e.PropertyName == "CloseSignal" && vm.CloseSignal) Close(); };
         }
 
         

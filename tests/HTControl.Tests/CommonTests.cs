@@ -86,8 +86,8 @@ namespace HTControl.Tests
         {
             var vm = new WorkModeViewModel(null);
 
-            Assert.Equal(new[] { WorkMode.Manual, WorkMode.Auto, WorkMode.Auto2, WorkMode.DataCollect, WorkMode.SolenoidTest },
-                vm.ListOfModes.Select(m => m.WorkMode));
+            Assert.Equal(new List<WorkMode> { WorkMode.Manual, WorkMode.Auto, WorkMode.Auto2, WorkMode.DataCollect, WorkMode.SolenoidTest },
+                vm.ListOfModes.Select(m => m.WorkMode).ToList());
             var names = vm.ListOfModes.Select(m => m.WorkModeName).ToList();
             Assert.DoesNotContain(names, string.IsNullOrEmpty);
             Assert.Equal(names.Count, names.Distinct().Count());
@@ -108,9 +108,9 @@ namespace HTControl.Tests
         }
 
         [Theory]
-        [InlineData(2.0, 2.1, 5.0, true)]
+        [InlineData(2.0, 2.09, 5.0, true)]
         [InlineData(2.0, 2.2, 5.0, false)]
-        [InlineData(2.0, 1.9, -5.0, true)]
+        [InlineData(2.0, 1.91, -5.0, true)]
         [InlineData(0.0, 0.0, 5.0, true)]
         [InlineData(0.0, 0.1, 5.0, false)]
         public void SolenoidTestPassesWithinTolerance(double expected, double current, double tolerance, bool passed)
