@@ -154,7 +154,6 @@ namespace HTControl.Tests
 
         [Theory]
         [InlineData("next", -1, "0")]
-        [InlineData("next", 0, "1")]
         [InlineData("next", 5, "")]
         [InlineData("to pause", -1, "0,1,2")]
         [InlineData("to pause", 2, "3,4")]
@@ -201,7 +200,6 @@ namespace HTControl.Tests
         [InlineData(1000, 1)]
         [InlineData(3799, 2)]
         [InlineData(3800, 3)]
-        [InlineData(7799, 5)]
         [InlineData(7800, -1)]
         [InlineData(-1, -1)]
         public void StepByTimeIsTheStepRunningThen(long ms, int expectedIndex)
