@@ -663,6 +663,7 @@ namespace HTControl.ViewModels
                         {
                             _workPageViewModel.StartTestButton.IsEnabled = true;
                             _workPageViewModel.ReportsButton.IsEnabled = true;
+                            NotificationViewModel.IsVisible = false;
                         }));
                     }
                 }

@@ -75,8 +75,8 @@ namespace HTControl.Tests
             Assert.Equal(expectedCcm, (int)loaded.CCM);
             if (liveFrames != null)
             {
-                // A port without BAUDRATE runs at 115200, and a second port without INDEX is board 2.
-                Assert.Equal(new[] { 115200, 115200 }, loaded.SPConfiguration.Select(p => p.BaudRate));
+                // A port without BAUDRATE runs at 460800, and a second port without INDEX is board 2.
+                Assert.Equal(new[] { 460800, 460800 }, loaded.SPConfiguration.Select(p => p.BaudRate));
                 Assert.Equal(new[] { 0, 1 }, loaded.SPConfiguration.Select(p => p.Index));
             }
         }

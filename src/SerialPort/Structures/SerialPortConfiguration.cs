@@ -8,9 +8,9 @@ namespace HTControl.SerialPort.Structures
         public string PortName { get; set; }
 
         /// <summary>
-        /// 115200 when the BAUDRATE attribute is absent.
+        /// 460800 when the BAUDRATE attribute is absent.
         /// </summary>
-        public int BaudRate { get; set; } = 115200;
+        public int BaudRate { get; set; } = 460800;
 
         public int Index { get; set; }
     }
