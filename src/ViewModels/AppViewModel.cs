@@ -732,8 +732,9 @@ namespace HTControl.ViewModels
                             if (CurrentStep.AOSettings.IsEnabled)
                             {
                                 NotificationViewModel.Message = "Setting Analog Outputs values...";
-                                NotificationViewModel.IsVisible = false;
+                                NotificationViewModel.IsVisible = true;
                                 await SetAOOutputs(CurrentStep.AOSettings);
+                                NotificationViewModel.IsVisible = false;
                             }
                             // A step with a message pauses collection.
                             // ContinueInfoMessageButtonPressed resumes it from the following
@@ -1280,15 +1281,17 @@ namespace HTControl.ViewModels
         }
 
         /// <summary>
-        /// Selects the steps just around the current threshold: indices above threshold-11 and
-        /// below threshold+601. With threshold 610, that is steps 600 to 1210. The threshold and
-        /// StepShift then move by 600 in the direction of travel. If no steps fall in that range,
-        /// nothing changes and the method returns false, which stops the recursion in
+        /// Selects the steps of the next window in the direction of travel: moving up, indices
+        /// above threshold-11 and below threshold+601 (with threshold 610, steps 600 to 1210);
+        /// moving down, the same range 1200 lower (with threshold 1210, steps 0 to 610). The
+        /// threshold and StepShift then move by 600 in the direction of travel. If no steps fall in
+        /// that range, nothing changes and the method returns false, which stops the recursion in
         /// CheckStartEndIndexes.
         /// </summary>
         private bool UpdateActualSteps()
         {
-            var checkList = CurrentTransmission.MainTestScenario.Steps.Where(t => (t.Index > _stepThreshold - 11) && (t.Index < (_stepThreshold + 601))).ToList();
+            int windowBase = _spWorker.IsNegativeTimeCounter ? _stepThreshold - 1200 : _stepThreshold;
+            var checkList = CurrentTransmission.MainTestScenario.Steps.Where(t => (t.Index > windowBase - 11) && (t.Index < (windowBase + 601))).ToList();
             if (checkList.Count > 0)
             {
                 _actualSteps = checkList;

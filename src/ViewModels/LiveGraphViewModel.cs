@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
@@ -17,7 +18,8 @@ namespace HTControl.ViewModels
 {
     public class LiveGraphViewModel : Controls.ViewModels.Common.ViewModelBase
     {
-        private volatile bool _isBusy;
+        // Held by one update or one clear at a time, so point lists are never changed by both.
+        private readonly SemaphoreSlim _busy = new SemaphoreSlim(1, 1);
         private List<LiveSeriesViewModel> _dataSeriesView;
         private List<LiveSeriesViewModel> _pwmSeriesView;
         private PlotModel _plotViewDataModel, _plotViewPWMModel;
@@ -27,7 +29,7 @@ namespace HTControl.ViewModels
 
         public bool IsBusy
         {
-            get { return _isBusy; }
+            get { return _busy.CurrentCount == 0; }
         }
 
         public List<LiveSeriesViewModel> DataSeriesView
@@ -108,11 +110,11 @@ namespace HTControl.ViewModels
 
         /// <summary>
         /// Removes only the live Channel points. The dotted master curves stay, and the axes are
-        /// reset to the start of the run.
+        /// reset to the start of the run. A running live update is waited for first.
         /// </summary>
         public async Task ClearAllCurrentSeries()
         {
-            _isBusy = true;
+            await _busy.WaitAsync().ConfigureAwait(false);
 
             var tasks = new List<Task>();
             tasks.Add(Task.Run(() =>
@@ -146,7 +148,7 @@ namespace HTControl.ViewModels
 
             await Task.WhenAll(tasks).ConfigureAwait(false);  
 
-            _isBusy = false;
+            _busy.Release();
         }
 
         /// <summary>
@@ -155,9 +157,7 @@ namespace HTControl.ViewModels
         /// </summary>
         public async void UpdateAsync(double time, List<double> dataValues, List<double> pwmValues)
         {
-            if (_isBusy) return;
-            
-            _isBusy = true;
+            if (!_busy.Wait(0)) return;
             await Task.Run(() =>
                 {
                     AddPoints(PlotViewDataModel, PlotViewPWMModel, time, dataValues, pwmValues);
@@ -197,7 +197,7 @@ namespace HTControl.ViewModels
                 PlotViewPWMModel.InvalidatePlot(false);
             }).ConfigureAwait(false);
             
-            _isBusy = false;
+            _busy.Release();
         }
 
         /// <summary>
@@ -206,9 +206,7 @@ namespace HTControl.ViewModels
         /// </summary>
         public async void UpdateAsync(double time1, double time2, double averageTime, List<double> dataValues, List<double> pwmValues)
         {
-            if (_isBusy) return;
-
-            _isBusy = true;
+            if (!_busy.Wait(0)) return;
 
             await Task.WhenAll(new List<Task>()
                 { 
@@ -257,7 +255,7 @@ namespace HTControl.ViewModels
                 PlotViewPWMModel.InvalidatePlot(false);
             }).ConfigureAwait(false);
 
-            _isBusy = false;
+            _busy.Release();
         }
 
         /// <summary>
@@ -658,8 +656,9 @@ namespace HTControl.ViewModels
             {
                 if (item.Tag is DataSeriesDefinition defitem)
                 {
-                    Color tempcolor = Colors.Red;
-                    colors.TryGetValue(defitem.Index, out tempcolor);
+                    Color tempcolor;
+                    if (!colors.TryGetValue(defitem.Index, out tempcolor))
+                        tempcolor = Colors.Red;
 
                     item.Color = Converters.ColorToOxyColor(tempcolor);
                 }

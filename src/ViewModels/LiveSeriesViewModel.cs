@@ -54,7 +54,7 @@ namespace HTControl.ViewModels
 
         private void ChangeColor(object param)
         {
-            ColorDialog dialog = new ColorDialog();
+            using ColorDialog dialog = new ColorDialog();
 
             // Only an OK result changes the colour; cancelling the dialog leaves the current one
             // in place.

@@ -349,7 +349,7 @@ namespace HTControl.ViewModels
 
         private void OpenColorDialog(object param)
         {
-            System.Windows.Forms.ColorDialog dialog = new System.Windows.Forms.ColorDialog();
+            using System.Windows.Forms.ColorDialog dialog = new System.Windows.Forms.ColorDialog();
 
             // Only an OK result replaces the colour, which then raises SelectedColor and, through
             // the owning group, Modified.
