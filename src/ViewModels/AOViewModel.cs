@@ -116,19 +116,16 @@ namespace HTControl.ViewModels
         /// 0, and values above 10 V become 4095.
         /// </summary>
         public byte[] CommandToSend() {
-            ushort value1 = (ushort)0x00;
-            double value1d = AO0.CurrentValue / 10.0 * Constants.ChannelResolution;
+            double firstScaled = AO0.CurrentValue / 10.0 * Constants.ChannelResolution;
 
-            double value2d = AO1.CurrentValue / 10.0 * Constants.ChannelResolution;
+            double secondScaled = AO1.CurrentValue / 10.0 * Constants.ChannelResolution;
 
             // The value is clamped before the cast because converting an out-of-range double to
             // ushort gives an unspecified result.
-            ushort value3 = value1d < 0 ? (ushort)0 : (value1d > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)value1d);
-            ushort value4 = value2d < 0 ? (ushort)0 : (value2d > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)value2d);
+            ushort first = firstScaled < 0 ? (ushort)0 : (firstScaled > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)firstScaled);
+            ushort second = secondScaled < 0 ? (ushort)0 : (secondScaled > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)secondScaled);
 
-            value1 = value4;
-
-            return Commands.AOCommand(value3, value1);
+            return Commands.AOCommand(first, second);
         }
 
             /// <summary>
@@ -136,17 +133,14 @@ namespace HTControl.ViewModels
             /// </summary>
             public byte[] CommandToSend2()
         {
-            ushort value1 = (ushort)0x00;
-            double value1d = AO2.CurrentValue / 10.0 * Constants.ChannelResolution;
+            double firstScaled = AO2.CurrentValue / 10.0 * Constants.ChannelResolution;
 
-            double value2d = AO3.CurrentValue / 10.0 * Constants.ChannelResolution;
+            double secondScaled = AO3.CurrentValue / 10.0 * Constants.ChannelResolution;
 
-            ushort value3 = value1d < 0 ? (ushort)0 : (value1d > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)value1d);
-            ushort value4 = value2d < 0 ? (ushort)0 : (value2d > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)value2d);
+            ushort first = firstScaled < 0 ? (ushort)0 : (firstScaled > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)firstScaled);
+            ushort second = secondScaled < 0 ? (ushort)0 : (secondScaled > Constants.ChannelResolution ? (ushort)Constants.ChannelResolution : (ushort)secondScaled);
 
-            value1 = value4;
-
-            return Commands.AOCommand(value3, value1);
+            return Commands.AOCommand(first, second);
         }
     }
 }
