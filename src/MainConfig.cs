@@ -24,13 +24,9 @@ namespace HTControl
 
         public int LIVEFRAMES;
 
-        /// <summary>
-        /// LIVEFRAMES is assigned twice; the last assignment, 24, is the one that holds.
-        /// </summary>
         public MainConfig()
         {
-            CCM = (byte)10;
-            LIVEFRAMES = 10;
+            CCM = 10;
             RMSPWM = 10;
             AveragePointCount = 10;
             AveragePWMPointCount = 10;
