@@ -38,7 +38,7 @@ namespace HTControl
             }
         }
 
-        public const double MinSegementLength = 10d;
+        public const double MinSegmentLength = 10d;
         public const LineJoin LineJoin = OxyPlot.LineJoin.Miter;
         public const int ChannelsDataPeriod = 2;
         public const int PWMDataPeriod = 10;

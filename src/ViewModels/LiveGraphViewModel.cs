@@ -350,7 +350,7 @@ namespace HTControl.ViewModels
                         {
                             DisplayName = t.DisplayName,
                             Index = t.Index,
-                            IsVisible = t.Index == 0 ? true : false,
+                            IsVisible = t.Index == 0,
                             Color = Util.ConvertColorFromString(t.PreferredColor, OxyChartsHelper.ColorByDefault(t.Index))
                         };
                         // The handler is attached after the initializer, so the initial values do
@@ -389,16 +389,16 @@ namespace HTControl.ViewModels
 
                     // Colours are prepared for indexes 0 to 15, covering both devices. An index
                     // with no pressure gets the default colour for that index.
-                    Dictionary<int, Color> _dataColors = new Dictionary<int, Color>();
+                    Dictionary<int, Color> dataColors = new Dictionary<int, Color>();
                     for (int i = 0; i < 16; i++)
                     {
                         var t = _parent.CurrentTransmission.Pressures.FirstOrDefault(t1 => t1.Index == i);
 
-                        _dataColors.Add(i, t != null
+                        dataColors.Add(i, t != null
                             ? Util.ConvertColorFromString(t.PreferredColor, OxyChartsHelper.ColorByDefault(i))
                             : OxyChartsHelper.ColorByDefault(i));
                     }
-                    SetColorsToSeries(PlotViewDataModel, _dataColors);
+                    SetColorsToSeries(PlotViewDataModel, dataColors);
                 }));
 
                 tasks.Add(Task.Run(() =>
@@ -412,16 +412,16 @@ namespace HTControl.ViewModels
                         PlotViewPWMModel,
                         SeriesType.Channel, 10,  true);
 
-                    Dictionary<int, Color> _pwmColors = new Dictionary<int, Color>();
+                    Dictionary<int, Color> pwmColors = new Dictionary<int, Color>();
                     for (int i = 0; i < 16; i++)
                     {
                         var t = _parent.CurrentTransmission.Solenoids.FirstOrDefault(t1 => t1.Index == i);
 
-                        _pwmColors.Add(i, t != null
+                        pwmColors.Add(i, t != null
                             ? Util.ConvertColorFromString(t.PreferredColor, OxyChartsHelper.ColorByDefault(i))
                             : OxyChartsHelper.ColorByDefault(i));
                     }
-                    SetColorsToSeries(PlotViewPWMModel, _pwmColors);
+                    SetColorsToSeries(PlotViewPWMModel, pwmColors);
                 }));
 
                 await Task.WhenAll(tasks).ConfigureAwait(false);
@@ -499,7 +499,6 @@ namespace HTControl.ViewModels
 
                 if (Application.Current.Dispatcher.CheckAccess())
                 {
-                    var _ = item.Color;
                     viewModelPlot.Series.OfType<LineSeries>().Where(t => (t.Tag as DataSeriesDefinition).Index == item.Index).ToList()
                         .ForEach(t2 => 
                         { 
@@ -576,11 +575,11 @@ namespace HTControl.ViewModels
         private static void ProcessSeries(List<IMeasuredObject> MeasuredObjects, List<IMeasureResult> source, PlotModel PlotViewModel, SeriesType type, int points_limit, bool resetVisibility)
         {
             // Delete all DATA old series from the model
-            var olsSeries = PlotViewModel.Series.ToList().Where(t => t.Tag is DataSeriesDefinition && (((DataSeriesDefinition)t.Tag).Type == type)).ToList();
+            var oldSeries = PlotViewModel.Series.ToList().Where(t => t.Tag is DataSeriesDefinition && (((DataSeriesDefinition)t.Tag).Type == type)).ToList();
 
-            if (olsSeries is not null && olsSeries.Any())
+            if (oldSeries is not null && oldSeries.Any())
             {
-                foreach (var t in olsSeries)
+                foreach (var t in oldSeries)
                 {
                     PlotViewModel.Series.Remove(t);
                 }
@@ -628,8 +627,8 @@ namespace HTControl.ViewModels
                 Lineser.InterpolationAlgorithm = null;
                 // Drops line segments shorter than 10 pixels when drawing, which keeps dense
                 // curves cheap to render.
-                Lineser.MinimumSegmentLength = 10;
-                Lineser.LineJoin = LineJoin.Miter;
+                Lineser.MinimumSegmentLength = Constants.MinSegmentLength;
+                Lineser.LineJoin = Constants.LineJoin;
                 
                 // The tag's Index and Type are how every other method here finds a series, so each
                 // series added to these models needs one.
@@ -651,16 +650,15 @@ namespace HTControl.ViewModels
         /// </summary>
         public static void SetColorsToSeries(PlotModel plotViewModel, IDictionary<int, Color> colors)
         {
-            var temp = plotViewModel.Series.ToList();
-            foreach (var item in temp.Where(series => series.Tag is DataSeriesDefinition).Cast<LineSeries>())
+            foreach (var item in plotViewModel.Series.ToList().Where(series => series.Tag is DataSeriesDefinition).Cast<LineSeries>())
             {
                 if (item.Tag is DataSeriesDefinition defitem)
                 {
-                    Color tempcolor;
-                    if (!colors.TryGetValue(defitem.Index, out tempcolor))
-                        tempcolor = Colors.Red;
+                    Color color;
+                    if (!colors.TryGetValue(defitem.Index, out color))
+                        color = Colors.Red;
 
-                    item.Color = Converters.ColorToOxyColor(tempcolor);
+                    item.Color = Converters.ColorToOxyColor(color);
                 }
             }
         }
