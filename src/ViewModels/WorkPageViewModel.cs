@@ -579,8 +579,6 @@ namespace HTControl.ViewModels
                 // serial writes.
                 for (var i = 0; i < steps.Count; i++)
                 {
-                    steps[i].CommandP1((ushort)i);
-                    steps[i].CommandP2((ushort)i);
                     spWorker.SendComandSerial1(steps[i].CommandP1((ushort)i));
                     spWorker.SendComandSerial2(steps[i].CommandP2((ushort)i));
                     Thread.Sleep(40);
