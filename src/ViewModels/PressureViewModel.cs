@@ -87,8 +87,8 @@ namespace HTControl.ViewModels
         {
             double delta = System.Math.Max(((optimalValue * Tolerance) / 100.0), 1.0);
 
-            OptimalValueStart = global::System.Math.Round(System.Math.Max(optimalValue - delta, 0));
-            OptimalValueEnd = global::System.Math.Round(System.Math.Min(optimalValue + delta, MaxValue));
+            OptimalValueStart = System.Math.Round(System.Math.Max(optimalValue - delta, 0));
+            OptimalValueEnd = System.Math.Round(System.Math.Min(optimalValue + delta, MaxValue));
         }
     }
 }

@@ -137,7 +137,7 @@ namespace HTControl.ViewModels
                 if (profile == null) continue;
 
                 // add the file indicator
-                var small = new TransmissionListItem()
+                var profileItem = new TransmissionListItem()
                 {
                     DisplayName = info.Name,
                     ConfigPath = info.FullName,
@@ -146,9 +146,9 @@ namespace HTControl.ViewModels
                 };
 
                 // start listening for the selection event so we can do something with it
-                small.MeSelected += new EventHandler(parent.SelectedTransmission_MeSelected);
+                profileItem.MeSelected += new EventHandler(parent.SelectedTransmission_MeSelected);
 
-                result.Add(small);
+                result.Add(profileItem);
             }
 
             return result;
