@@ -22,7 +22,7 @@ namespace HTControl.ViewModels
     public class AppViewModel : ViewModelBase, IDisposable
     {
         #region Fields
-        private TransmissionSelection _df;
+        private TransmissionSelection _transmissionWindow;
         private WorkModeSelection _wmsWindow;
         private LiveGraphsWindow _liveWindow;
         private bool _stopPressed;
@@ -244,7 +244,7 @@ namespace HTControl.ViewModels
 
                 foreach (var solVal in fStep.SolenoidPercentValues)
                 {
-                    solVals[(int)solVal.Index] = (ushort)solVal.PercentValue;
+                    solVals[solVal.Index] = (ushort)solVal.PercentValue;
                 }
                 SPWorkerHelper.SendAllSolenoidsValues(_spWorker, solVals);
                 // Analog outputs are taken from the step only if it defines exactly four and they
@@ -527,10 +527,10 @@ namespace HTControl.ViewModels
                 }
                 for (int i = 0; i < lastStates.LastPWMResults.Length; i++)
                 {
-                    var currPress = CurrentTransmission.Solenoids.FirstOrDefault(t => t.Index == i);
-                    if (currPress != null)
+                    var currSolenoid = CurrentTransmission.Solenoids.FirstOrDefault(t => t.Index == i);
+                    if (currSolenoid != null)
                     {
-                        pwmValues.Add(Calculations.CalculatePWM(lastStates.LastPWMResults[i], currPress.MaxPWM));
+                        pwmValues.Add(Calculations.CalculatePWM(lastStates.LastPWMResults[i], currSolenoid.MaxPWM));
                     }
                     else
                     {
@@ -563,9 +563,9 @@ namespace HTControl.ViewModels
             }
             for (int i = 0; i < lastStates.LastPWMResults.Count(); i++)
             {
-                var currPress = _workPageViewModel.CurrentSolenoids.SingleOrDefault(t => t.Index == i);
-                if (currPress != null)
-                    currPress.CurrentValue = Calculations.CalculatePWM(lastStates.LastPWMResults[i], currPress.MaxValue);
+                var currSolenoid = _workPageViewModel.CurrentSolenoids.SingleOrDefault(t => t.Index == i);
+                if (currSolenoid != null)
+                    currSolenoid.CurrentValue = Calculations.CalculatePWM(lastStates.LastPWMResults[i], currSolenoid.MaxValue);
             }
 
             if (WorkMode == WorkMode.SolenoidTest)
@@ -747,7 +747,7 @@ namespace HTControl.ViewModels
                             }
                             else
                             {
-                                var lastAutoSteps = CurrentTransmission.MainTestScenario.NextSteps((int)CurrentStep.Index, true);
+                                var lastAutoSteps = CurrentTransmission.MainTestScenario.NextSteps(CurrentStep.Index, true);
                                 if (lastAutoSteps == null || lastAutoSteps.Count == 0)
                                 {
                                     ErrorLogger.Write("Unexpected behaviour: List of steps is empty!");
@@ -810,7 +810,7 @@ namespace HTControl.ViewModels
                         }
                         else
                         {
-                            var nextAutoSteps = WorkMode == WorkMode.Auto ? CurrentTransmission.MainTestScenario.AutoModeSteps((int)CurrentStep.Index) : CurrentTransmission.MainTestScenario.AutoModeSteps2((int)CurrentStep.Index);
+                            var nextAutoSteps = WorkMode == WorkMode.Auto ? CurrentTransmission.MainTestScenario.AutoModeSteps(CurrentStep.Index) : CurrentTransmission.MainTestScenario.AutoModeSteps2(CurrentStep.Index);
                             if (nextAutoSteps != null && nextAutoSteps.Count > 0)
                             {
                                 StepIndexStart = nextAutoSteps.First().Index;
@@ -859,8 +859,7 @@ namespace HTControl.ViewModels
         private static string GenerateTempResultFileName(string profilePath)
         {
             string subPostfix = DateTime.Now.ToString("_dd_MM_yyyy_HH_mm_ss");
-            string path = Path.Combine(Path.GetDirectoryName(profilePath), Path.GetFileNameWithoutExtension(profilePath) + subPostfix + ".rslz");
-            return path;
+            return Path.Combine(Path.GetDirectoryName(profilePath), Path.GetFileNameWithoutExtension(profilePath) + subPostfix + ".rslz");
         }
 
         private bool SaveTempData(string filePath)
@@ -923,7 +922,7 @@ namespace HTControl.ViewModels
                             // The raw value is scaled linearly against the channel's MaxValue over
                             // 4095. For example, raw 2048 with MaxValue 10 gives 2048 * 10 / 4095,
                             // about 5.001.
-                            dRes.Result.Add(new DataPoint() { Value = (result[j] * pres.MaxValue) / 4095.0, Time = counter });
+                            dRes.Result.Add(new DataPoint() { Value = (result[j] * pres.MaxValue) / Constants.ChannelResolution, Time = counter });
                         }
                     }
                     DataResults.Add(dRes);
@@ -967,7 +966,7 @@ namespace HTControl.ViewModels
                                 // samples 4106, 4086, 4096, the deviations are 10, -10 and 0. The
                                 // mean square is 200/3, the root is about 8.16, and 8 is passed to
                                 // CalculatePWM.
-                                pDRes.Result.Add(new DataPoint() { Value = Calculations.CalculatePWM((ushort)Math.Sqrt(bufferList.Sum(t => (double)(t - 4096) * (double)(t - 4096)) / bufferList.Count), (double)sol.MaxPWM), Time = counterPWM });
+                                pDRes.Result.Add(new DataPoint() { Value = Calculations.CalculatePWM((ushort)Math.Sqrt(bufferList.Sum(t => (double)(t - 4096) * (double)(t - 4096)) / bufferList.Count), sol.MaxPWM), Time = counterPWM });
                             }
                         }
                     }
@@ -1545,18 +1544,15 @@ namespace HTControl.ViewModels
         /// </summary>
         private string ValidateProfile(GearBoxProfile profile)
         {
-            string retval = string.Empty;
             if (profile == null)
             {
-                retval = "Profile is null.";
-                return retval;
+                return "Profile is null.";
             }
             if (profile.MainTestScenario == null || profile.MainTestScenario.Steps == null || profile.MainTestScenario.Steps.Count == 0)
             {
-                retval = "Main Test Scenario is Empty.";
-                return retval;
+                return "Main Test Scenario is Empty.";
             }
-            return retval;
+            return string.Empty;
         }
 
         /// <summary>
@@ -1779,9 +1775,9 @@ namespace HTControl.ViewModels
                 return new RelayCommand(arg =>
                 {
                     _gbsViewModel = GearBoxSelectionViewModel.ProcessProfileSelectionViewModel(this);
-                    _df = new TransmissionSelection();
-                    _df.DataContext = _gbsViewModel;
-                    _df.ShowDialog();
+                    _transmissionWindow = new TransmissionSelection();
+                    _transmissionWindow.DataContext = _gbsViewModel;
+                    _transmissionWindow.ShowDialog();
                 });
             }
         }
@@ -1828,7 +1824,7 @@ namespace HTControl.ViewModels
             {
                 return new RelayCommand((arg) =>
                 {
-                    _df.Close();
+                    _transmissionWindow.Close();
                     _gbsViewModel = null;
                 });
             }
@@ -1873,7 +1869,7 @@ namespace HTControl.ViewModels
                 {
                     NotificationViewModel.Message = "Loading profile";
                     NotificationViewModel.IsVisible = true;
-                    _df.Close();
+                    _transmissionWindow.Close();
                     // Both timers stay stopped while the profile loads, because their ticks read
                     // CurrentTransmission and the worker's states. The validation-failure path
                     // restarts only _timer, as does the end of a successful load.
@@ -1938,9 +1934,7 @@ namespace HTControl.ViewModels
                     // It is parsed off the UI thread.
                     if(File.Exists(Path.Combine(Path.GetDirectoryName(CurrentProfilePathFull), "Master.rslz")))
                     {
-                        var resTask = Task.Run(()=> {return Common.Entities.Configuration.OpenFileResult(Path.Combine(Path.GetDirectoryName(CurrentProfilePathFull), "Master.rslz")); });
-                        await resTask;
-                        TestResult res = resTask.Result;
+                        TestResult res = await Task.Run(()=> {return Common.Entities.Configuration.OpenFileResult(Path.Combine(Path.GetDirectoryName(CurrentProfilePathFull), "Master.rslz")); });
                         await ProcessMasterData(res); 
                     }
                     // The profile upload task runs concurrently with master-data processing and is
@@ -2019,7 +2013,7 @@ namespace HTControl.ViewModels
             _workPageViewModel.InfoMessage.Hide();
             if (WorkMode == WorkMode.DataCollect && CurrentTransmission != null && CurrentTransmission.MainTestScenario != null && CurrentStep != null)
             {
-                var list = CurrentTransmission.MainTestScenario.NextSteps((int)CurrentStep.Index, true);
+                var list = CurrentTransmission.MainTestScenario.NextSteps(CurrentStep.Index, true);
                 if (list != null && list.Count > 0)
                 {
                     StepIndexStart = list.First().Index;
